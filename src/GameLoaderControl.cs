@@ -59,6 +59,7 @@ public class GameLoaderControl
 		{
             Log.LogGameState("_GetPlatformInfo, url2:" + sinfo.url2);
 
+            loader.Dispose ();
             loader = new WWWLoader(FillUrlParams(sinfo.url2));
 			while (!loader.IsDone) 
 			{
@@ -68,6 +69,7 @@ public class GameLoaderControl
 
 		if (loader.HasError) {
 			SetLoadingStatus (LocalLang.stat_get_platform_info_failed + " " + loader.Error);
+			loader.Dispose ();
             AppLoader.ShowLoadError(StartGame);
 
 			yield break;
@@ -305,6 +307,7 @@ public class GameLoaderControl
 
             if (www.HasError)
             {
+                www.Dispose();
                 SetLoadingStatus("load www failed:" + dll_name);
                 AppLoader.ShowLoadError(StartGame);
 
