@@ -217,7 +217,7 @@ public class GameLoaderControl
 
 	IEnumerator _EnterPlatform(PlatformInfo pi)
 	{
-        Log.LogGameState("_EnterPlatform", new object[0]);
+        Log.LogGameState("_EnterPlatform");
 
         SetLoadingStatus (LocalLang.stat_load_gamebase);
 
